@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class Setting
+{
+     public static string ServerURL = "https://game-menu.example/";
+}
