@@ -3,6 +3,7 @@ using System.IO.Compression; // ต้องใช้เพื่อแตกไ
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using Debug = UnityEngine.Debug;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Networking;
