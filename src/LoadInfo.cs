@@ -7,9 +7,9 @@ using UnityEngine.SceneManagement;
 
 public class LoadInfo : MonoBehaviour
 {
-    private string versionUrl = "https://game-menu-files.example/version.txt";
-    private string infoUrl = "https://game-menu-files.example/info.txt";
-    private string imagesUrl = "https://game-menu-files.example/images.zip"; // ✅ ไฟล์ ZIP สำหรับรูปภาพ
+    private string versionUrl = Setting.FilesURL + "version.txt";
+    private string infoUrl = Setting.FilesURL + "info.txt";
+    private string imagesUrl = Setting.FilesURL + "images.zip"; // ✅ ไฟล์ ZIP สำหรับรูปภาพ
 
     private static string LocalVersion = "0"; // ค่าเริ่มต้น
 
