@@ -208,8 +208,8 @@ namespace UnityEngine
                 foreach (Match m in Regex.Matches(parts[1], @"(\w+)(?:\(([^)]*)\))?"))
                 {
                     Component component = gameObject.Add((Component)Activator.CreateInstance(TypeNamed(m.Groups[1].Value)));
-                    foreach (string link in m.Groups[2].Value.Split(',', StringSplitOptions.RemoveEmptyEntries))
-                        links.Add((component, link.Split('=')[0].Trim(), link.Split('=')[1].Trim()));
+                    foreach (string[] link in m.Groups[2].Value.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(l => l.Split('=')))
+                        links.Add((component, link[0].Trim(), link[1].Trim()));
                 }
             }
             GameObject root = parents[0];
