@@ -52,7 +52,7 @@ public class GameListButton : MonoBehaviour
             Directory.CreateDirectory(baseDownloadPath); // สร้าง C:/games ถ้ายังไม่มี
         }
 
-        UnityWebRequest uwr = UnityWebRequest.Get(ZipFile);
+        using UnityWebRequest uwr = UnityWebRequest.Get(ZipFile);
         uwr.downloadHandler = new DownloadHandlerFile(zipFilePath);
         uwr.SendWebRequest();
 

@@ -37,7 +37,7 @@ public class GameList_LoadPrefabs : MonoBehaviour
     {
         string localPath = Path.Combine(launcherFolder, "info.txt");
 
-        UnityWebRequest uwr = UnityWebRequest.Get(infoUrl);
+        using UnityWebRequest uwr = UnityWebRequest.Get(infoUrl);
         yield return uwr.SendWebRequest();
 
         if (uwr.result == UnityWebRequest.Result.Success)
@@ -76,7 +76,7 @@ public class GameList_LoadPrefabs : MonoBehaviour
     {
         string localPath = Path.Combine(launcherFolder, "version.txt");
 
-        UnityWebRequest uwr = UnityWebRequest.Get(versionUrl);
+        using UnityWebRequest uwr = UnityWebRequest.Get(versionUrl);
         yield return uwr.SendWebRequest();
 
         if (uwr.result == UnityWebRequest.Result.Success)

@@ -20,7 +20,7 @@ public class LoadInfo : MonoBehaviour
 
     IEnumerator CheckServerVersion()
     {
-        UnityWebRequest uwr = UnityWebRequest.Get(versionUrl);
+        using UnityWebRequest uwr = UnityWebRequest.Get(versionUrl);
         yield return uwr.SendWebRequest();
 
         if (uwr.result != UnityWebRequest.Result.Success)
@@ -77,7 +77,7 @@ public class LoadInfo : MonoBehaviour
 
     IEnumerator DownloadFile(string url, string filename)
     {
-        UnityWebRequest uwr = UnityWebRequest.Get(url);
+        using UnityWebRequest uwr = UnityWebRequest.Get(url);
         yield return uwr.SendWebRequest();
 
         if (uwr.result != UnityWebRequest.Result.Success)
@@ -94,7 +94,7 @@ public class LoadInfo : MonoBehaviour
     IEnumerator DownloadAndExtractImages()
     {
         string zipPath = Path.Combine(System.Environment.CurrentDirectory, "images.zip");
-        UnityWebRequest uwr = UnityWebRequest.Get(imagesUrl);
+        using UnityWebRequest uwr = UnityWebRequest.Get(imagesUrl);
         uwr.downloadHandler = new DownloadHandlerFile(zipPath);
 
         yield return uwr.SendWebRequest();
