@@ -111,13 +111,13 @@ public class GameList_LoadPrefabs : MonoBehaviour
 
         for (int i = 0; i < thisjs["site"].Count; i++)
         {
-            string gameID = (string)thisjs["site"][i]["id"];
-            string gameName = (string)thisjs["site"][i]["name"];
-            string gameURL = (string)thisjs["site"][i]["url"];
-            string gameEXE = (string)thisjs["site"][i]["exe"];
-            string status = (string)thisjs["site"][i]["status"];
-            string gameZIP = (string)thisjs["site"][i]["zip"];   // ลิงก์ .zip
-            string imageURL = (string)thisjs["site"][i]["image"];  // URL รูปภาพเกม
+            string gameID = thisjs["site"][i]["id"];
+            string gameName = thisjs["site"][i]["name"];
+            string gameURL = thisjs["site"][i]["url"];
+            string gameEXE = thisjs["site"][i]["exe"];
+            string status = thisjs["site"][i]["status"];
+            string gameZIP = thisjs["site"][i]["zip"];   // ลิงก์ .zip
+            string imageURL = thisjs["site"][i]["image"];  // URL รูปภาพเกม
 
             UnityEngine.Debug.Log($"📥 Adding Game: {gameName}, ZIP: {gameZIP}, Image: {imageURL}");
 
