@@ -43,8 +43,8 @@ public class GameListButton : MonoBehaviour
     // ฟังก์ชันสำหรับดาวน์โหลด ZIP และแตกไฟล์
     IEnumerator DownloadFile_Zip(string gameFolder, string exePath)
     {
-        string ZipFile = transform.Find("ZIP").GetComponent<Text>().text;
-        string ZipFileName = Path.GetFileName(ZipFile);
+        string zipUrl = transform.Find("ZIP").GetComponent<Text>().text;
+        string ZipFileName = Path.GetFileName(zipUrl);
         string zipFilePath = Path.Combine(baseDownloadPath, ZipFileName); // ใช้ baseDownloadPath
 
         if (!Directory.Exists(baseDownloadPath))
@@ -52,7 +52,7 @@ public class GameListButton : MonoBehaviour
             Directory.CreateDirectory(baseDownloadPath); // สร้าง C:/games ถ้ายังไม่มี
         }
 
-        using UnityWebRequest uwr = UnityWebRequest.Get(ZipFile);
+        using UnityWebRequest uwr = UnityWebRequest.Get(zipUrl);
         uwr.downloadHandler = new DownloadHandlerFile(zipFilePath);
         uwr.SendWebRequest();
 
@@ -158,8 +158,8 @@ public class GameListButton : MonoBehaviour
         }
 
         // รับ zip file path ใหม่ สำหรับดาวน์โหลด
-        string ZipFile = transform.Find("ZIP").GetComponent<Text>().text;
-        string ZipFileName = Path.GetFileName(ZipFile);
+        string zipUrl = transform.Find("ZIP").GetComponent<Text>().text;
+        string ZipFileName = Path.GetFileName(zipUrl);
         string zipFilePath = Path.Combine(baseDownloadPath, ZipFileName);
 
         // ถ้ามีไฟล์ zip อยู่แล้ว ลบด้วย
